@@ -15,9 +15,7 @@ using Debug = UnityEngine.Debug;
 public class KSPAddon : Attribute
 {
     public enum Startup { Instantly }
-    public readonly Startup startup;
-    public readonly bool once;
-    public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
+    public KSPAddon(Startup startup, bool once) { }
 }
 
 public static class KSPUtil { public static string ApplicationRootPath = ""; }
