@@ -433,7 +433,7 @@ namespace Apoapsis.Bootstrap
                 // scales.
                 var s = 96f * (1f + 0.035f * Mathf.Sin(Time.realtimeSinceStartup * 1.6f));
                 var fw = s * _flame.width / _flame.height;
-                GUI.DrawTexture(new Rect(w / 2f - fw / 2f, top - s - 14f + (96f - s) / 2f, fw, s), _flame);
+                GUI.DrawTexture(new Rect(w / 2f - fw / 2f, top - 96f - 14f + (96f - s) / 2f, fw, s), _flame);
             }
             GUI.Label(new Rect(0, top, w, 50), "APOAPSIS", _title);
             var name = Get("name");

@@ -76,7 +76,7 @@ namespace Apoapsis.Bootstrap
             string dir;
             try { dir = Path.GetDirectoryName(Path.GetFullPath(path)); } catch { return false; }
             // Paths outside the game root are never treated as shared.
-            if (dir == null || !dir.StartsWith(_root, StringComparison.OrdinalIgnoreCase)) return false;
+            if (dir == null || !dir.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
             lock (SharedDirCache)
             {
                 if (SharedDirCache.TryGetValue(dir, out bool cached)) return cached;
