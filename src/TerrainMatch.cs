@@ -32,12 +32,12 @@ namespace Apoapsis.Bootstrap
         /// Harmony fills __originalMethod with the patched ValidateSettings, whose declaring type
         /// carries ServerSettings.
         /// </summary>
-        private static void Prefix(System.Reflection.MethodBase __originalMethod)
+        private static void Prefix(MethodBase __originalMethod)
         {
             try
             {
-                var lmp = __originalMethod.DeclaringType;
-                object settings = lmp.GetProperty("ServerSettings", BindingFlags.Public | BindingFlags.Static)?.GetValue(null, null);
+                var settingsSystem = __originalMethod.DeclaringType;
+                object settings = settingsSystem.GetProperty("ServerSettings", BindingFlags.Public | BindingFlags.Static)?.GetValue(null, null);
                 object quality = settings?.GetType().GetProperty("TerrainQuality")?.GetValue(settings, null);
                 // A null means no server settings or no TerrainQuality yet, so nothing is touched.
                 if (quality == null) return;
