@@ -425,8 +425,7 @@ namespace Apoapsis.Bootstrap
             GUI.DrawTexture(new Rect(0, 0, w, h), _bg);
             DrawStars(w, h, fadeAlpha);
 
-            var logoSize = h * 0.16f;
-            float top = logoSize; // title sits at 16% height, logo just above it
+            float top = h * 0.16f; // title sits at 16% height, logo just above it
             if (_flame != null)
             {
                 // The logo pulses ±3.5% around 96 px. The offset keeps it centred vertically as it
